@@ -64,8 +64,8 @@ internal static class Updater
             {
                 response.EnsureSuccessStatusCode();
                 long total = response.Content.Headers.ContentLength ?? 0;
-                await using var input = await response.Content.ReadAsStreamAsync();
-                await using var output = File.Create(temp);
+                using var input = await response.Content.ReadAsStreamAsync();
+                using var output = File.Create(temp);
                 var buffer = new byte[64 * 1024];
                 long done = 0;
                 int reported = -1;
