@@ -27,7 +27,7 @@ internal static class Updater
             using var http = Client();
             http.Timeout = TimeSpan.FromSeconds(10);
             var api = await http.GetStringAsync(
-                $"https://api.github.com/repos/{Repo}/releases/latest");
+                $"{Environment.GetEnvironmentVariable("BRAWLRECOMPILED_API") ?? "https://api.github.com"}/repos/{Repo}/releases/latest");
             using var doc = JsonDocument.Parse(api);
             string tag = doc.RootElement.GetProperty("tag_name").GetString() ?? "";
             if (!Version.TryParse(tag.TrimStart('v'), out var latest)
