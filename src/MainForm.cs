@@ -69,7 +69,7 @@ internal sealed class MainForm : Form
         if (selftest) Console.WriteLine(Play(false) ? "Ready to play." : status.Text);
         else if (screenshot != null)
         {
-            await Task.Delay(500);      // let X paint the window before it is copied
+            await Task.Delay(500); // let X paint the window before it is copied
             using var shot = new Bitmap(Width, Height);
             using (var g = Graphics.FromImage(shot)) g.CopyFromScreen(Location, Point.Empty, Size);
             shot.Save(screenshot, System.Drawing.Imaging.ImageFormat.Png);

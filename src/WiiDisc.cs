@@ -46,7 +46,7 @@ internal sealed class WiiDisc : IDisposable
         while (U32(Read(entry + 4, 4), 0) != 0) entry += 8;
         long partition = (long)U32(Read(entry, 4), 0) << 2;
         var header = Read(partition, 0x2C0);
-        var iv = header.Skip(0x1DC).Take(8).Concat(new byte[8]).ToArray();     // the title ID, then zeros
+        var iv = header.Skip(0x1DC).Take(8).Concat(new byte[8]).ToArray(); // the title ID, then zeros
         titleKey = Crypt(File.ReadAllBytes(CommonKeyPath), iv, header, 0x1BF, 16);
         dataStart = partition + ((long)U32(header, 0x2B8) << 2);
 
@@ -99,7 +99,7 @@ internal sealed class WiiDisc : IDisposable
     {
         var buffer = new byte[count];
         image.Position = offset;
-        image.Read(buffer, 0, count);       // past the end: zeros
+        image.Read(buffer, 0, count); // past the end: zeros
         return buffer;
     }
 
