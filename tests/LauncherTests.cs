@@ -6,7 +6,7 @@ using static BrawlRecompiled.WiiDisc;
 
 namespace BrawlRecompiled.Tests;
 
-// One class, so that the tests run one at a time: they share keys/ and engine/.
+// One class, so that the tests run one at a time: they share keys/, engine/ and work/.
 public sealed class LauncherTests
 {
     private static readonly string Base = AppContext.BaseDirectory.TrimEnd('/'), UserData = Base + "/engine/UserData";
@@ -18,10 +18,10 @@ public sealed class LauncherTests
         File.WriteAllBytes(Base + "/keys/common-key.bin", commonKey);
         File.WriteAllBytes(Base + "/keys/sd-key.bin", Random(16));
         File.WriteAllBytes(Base + "/keys/sd-iv.bin", Random(16));
-        if (Directory.Exists(UserData)) Directory.Delete(UserData, true);
+        foreach (string dir in new[] { UserData, Base + "/work" }) if (Directory.Exists(dir)) Directory.Delete(dir, true);
         Directory.CreateDirectory(UserData + "/sd/Other");
         File.Delete(Base + "/engine/engine.log");
-        Environment.CurrentDirectory = Directory.CreateDirectory(Path.GetTempPath() + Guid.NewGuid()).FullName;
+        Environment.CurrentDirectory = Directory.CreateDirectory(Base + "/work").FullName;
     }
 
     private static int Run(params string[] args) => (int)typeof(WiiDisc).Assembly.EntryPoint!.Invoke(null, [args])!;
@@ -70,7 +70,7 @@ public sealed class LauncherTests
     {
         Directory.CreateDirectory("files");
         File.WriteAllBytes("files/rsbe.dat", Random(1000));
-        File.WriteAllBytes("files/replay.bin", Random(64));
+        File.WriteAllBytes("files/replay.bin", Random(100));
         Assert.Equal(0, Run("--savetest", "files", "sd"));
         var output = new StringWriter();
         Console.SetOut(output);
