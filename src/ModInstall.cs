@@ -28,7 +28,7 @@ internal static class ModInstall
             string build = FindBuild(scanRoot)
                 ?? throw new InvalidDataException("No Wii SD card build in there (no RSBE01.GCT). "
                     + "Use the mod's Wii / console download, not the Dolphin one.");
-            string name = Path.GetFileName(build);
+            string name = Path.GetFileName(build == temp ? source[..^4] : build);
             string dest = Path.Combine(sdDir, name);
             if (Path.GetFullPath(build).TrimEnd('\\', '/')
                 .Equals(Path.GetFullPath(dest).TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase))

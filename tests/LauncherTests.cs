@@ -110,6 +110,8 @@ public sealed class LauncherTests
         ZipFile.CreateFromDirectory("mod", "mod.zip");
         Assert.Equal("MyMod", ModInstall.Install("mod.zip", UserData + "/sd"));
         Assert.Equal("codes", File.ReadAllText(UserData + "/sd/MyMod/RSBE01.GCT"));
+        ZipFile.CreateFromDirectory("mod/a/b/MyMod", "Flat.zip");
+        Assert.Equal("Flat", ModInstall.Install("Flat.zip", "sd"));
     }
 
     [Fact]
@@ -121,7 +123,7 @@ public sealed class LauncherTests
         File.WriteAllText("tree/v1.2/engine/UserData/save.dat", "theirs");
         File.WriteAllText("root/engine/UserData/save.dat", "mine");
         Process.Start("tar", "-czf Launcher-Linux.tar.gz -C tree v1.2")!.WaitForExit();
-        using var server = Process.Start(new ProcessStartInfo("python3", Base + "/stubs/releases.py 0 v1.2.0 .") { RedirectStandardOutput = true, UseShellExecute = false })!;
+        using var server = Process.Start(new ProcessStartInfo("python3", Base + "/../../../../stubs/releases.py 0 v1.2.0 .") { RedirectStandardOutput = true, UseShellExecute = false })!;
         try
         {
             Environment.SetEnvironmentVariable("BRAWLRECOMPILED_API", "http://127.0.0.1:" + server.StandardOutput.ReadLine()!.Split(' ').Last());
